@@ -15,8 +15,7 @@ namespace OTSCardApplets
         /// <param name="keySizes">Supported key sizes.</param>
         public OTAppletInfo(OTApplets applet, KeySizes keySizes)
         {
-            // Only the upper bound is checked; a value cast below NOTSET_APPLET passes.
-            if (applet > OTApplets.APPLET_MAX)
+            if (applet > OTApplets.APPLET_MAX || applet < OTApplets.NOTSET_APPLET)
             {
                 throw new CommonException("Applet ID Invalid", CommonReturnCode.Invalid);
             }
@@ -37,8 +36,8 @@ namespace OTSCardApplets
         /// <param name="maxAppletCount">Applet capacity available on card for applet.</param>
         public OTAppletInfo(OTApplets applet, KeySizes keySizes, int maxAppletCount)
         {
-            // Same upper-bound check as the two-argument constructor.
-            if (applet > OTApplets.APPLET_MAX)
+            // Same bounds check as the two-argument constructor.
+            if (applet > OTApplets.APPLET_MAX || applet < OTApplets.NOTSET_APPLET)
             {
                 throw new CommonException("Applet ID Invalid", CommonReturnCode.Invalid);
             }

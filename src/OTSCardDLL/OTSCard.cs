@@ -454,6 +454,62 @@ namespace OTSCardDLL
         }
 
         /// <summary>
+        /// Check the smart card content and clear the minidriver cache where needed
+        /// </summary>
+        /// <param name="readerName">Smart Card Reader name</param>
+        /// <param name="userPin">User PIN</param>
+        /// <param name="logFilePath">Runtime log file path</param>
+        /// <returns>CACHE_CLEAR_WAS_SUCCESSFUL if successful</returns>
+        public virtual SCardCacheClearResult CheckSmartCardContentAndCacheClear(String readerName, String userPin, String logFilePath)
+        {
+            CommonReturnCode rc = CommonReturnCode.OK;
+            SCardCacheClearResult cacheClearResult = SCardCacheClearResult.PIN_VERIFICATION_REQUIRED;
+
+            try
+            {
+                if (String.IsNullOrWhiteSpace(readerName))
+                {
+                    throw new CommonException(OTSCardResources.SMARTCARDREADERINVALID, CommonReturnCode.E_INVALIDARG);
+                }
+                if (String.IsNullOrWhiteSpace(userPin))
+                {
+                    throw new CommonException(OTSCardResources.USERPININVALID, CommonReturnCode.E_INVALIDARG);
+                }
+
+                if (!String.IsNullOrWhiteSpace(_legacyLogFilePath))
+                    logFilePath = _legacyLogFilePath;
+
+                // The wrapper answers a failure negated; zero or more means the card was checked.
+                rc = onCPPCheckSmartCardContentAndCacheClear(readerName, userPin, logFilePath);
+
+                if (rc < CommonReturnCode.OK)
+                {
+                    throw new CommonException(OTSCardResources.ONCPPCHECKSMARTCARDCONTENTANDCACHECLEAR, (CommonReturnCode)Math.Abs((int)rc));
+                }
+
+                cacheClearResult = SCardCacheClearResult.CACHE_CLEAR_WAS_SUCCESSFUL;
+            }
+            catch (Exception ex)
+            {
+                String logMessage = String.Empty;
+                cacheClearResult = SCardCacheClearResult.CACHE_CLEAR_WAS_UNSUCCESSFUL;
+
+                if (ex.GetType() == typeof(CommonException))
+                {
+                    logMessage = OTSCardResources.COMMON_EXCEPTION_OCCURRED + ex.Message;
+                }
+                else
+                {
+                    logMessage = OTSCardResources.EXCEPTION_OCCURRED + ex.Message + ".";
+                }
+
+                NLog.LogManager.GetCurrentClassLogger()?.Error(logMessage);
+            }
+
+            return cacheClearResult;
+        }
+
+        /// <summary>
         /// API to delete all content from all applets
         /// </summary>
         /// <param name="readerName">Smart Card Reader name</param>
@@ -550,9 +606,9 @@ namespace OTSCardDLL
                             throw new CommonException(OTSCardResources.GETACTIVEAPPLETFAILED, rc);
                         }
 
-                        // appletInfo is null when the active applet is neither known value; this
-                        // dereference then throws and the enumeration fails with E_GEN_EXCEPTION.
-                        if (appletInfo.ID == (int)OTSCardApplets.OTApplets.COMPATIBILITY_APPLET)
+                        // appletInfo is null when the active applet is neither known value; the list
+                        // then stays whole.
+                        if (appletInfo != null && appletInfo.ID == (int)OTSCardApplets.OTApplets.COMPATIBILITY_APPLET)
                         {
                             // Removes only the first entry matching the default container name; a
                             // missing name is ignored by List.Remove.
@@ -608,9 +664,7 @@ namespace OTSCardDLL
             {
                 if (String.IsNullOrEmpty(mode))
                 {
-                    // A null or empty mode raises with rc still OK, so this failure is logged but
-                    // returned as OK to the caller.
-                    throw new CommonException(OTSCardResources.ENROLLMODEINVALID, rc);
+                    throw new CommonException(OTSCardResources.ENROLLMODEINVALID, CommonReturnCode.E_INVALIDARG);
                 }
 
                 // The module handle and loaded flag are checked before the delegate because the
@@ -1195,6 +1249,14 @@ namespace OTSCardDLL
                     {
                         throw new CommonException(
                             String.Format(OTSCardResources.FAILEDTOMAPDELEGATE, OTSCardResources.DLLEXPORT_CLEARMINIDRIVERCACHE), rc);
+                    }
+
+                    /// Map DLL Function pointer FreeStringData
+                    rc = Utilities.mapDLLFuncPtrToDelegate(_hModule, OTSCardResources.DLLEXPORT_FREESTRINGDATA, ref _FreeStringDataDelegate);
+                    if (rc != CommonReturnCode.OK)
+                    {
+                        throw new CommonException(
+                            String.Format(OTSCardResources.FAILEDTOMAPDELEGATE, OTSCardResources.DLLEXPORT_FREESTRINGDATA), rc);
                     }
                 }
                 catch (Exception ex)

@@ -83,6 +83,15 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Common Exception occurred: .
+        /// </summary>
+        internal static string COMMON_EXCEPTION_OCCURRED {
+            get {
+                return ResourceManager.GetString("COMMON_EXCEPTION_OCCURRED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Compatibility Applet..
         /// </summary>
         internal static string COMPATAPP {
@@ -110,7 +119,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_CheckSmartCardContentAndCacheClear has not been set..
+        ///   Looks up a localized string similar to OTSCard_CheckSmartCardContentAndCacheClear.
         /// </summary>
         internal static string DLLEXPORT_CHECKSMARTCARDCONTENTANDCACHECLEAR {
             get {
@@ -119,7 +128,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_ClearMiniDriverCache has not been set..
+        ///   Looks up a localized string similar to OTSCard_ClearMiniDriverCache.
         /// </summary>
         internal static string DLLEXPORT_CLEARMINIDRIVERCACHE {
             get {
@@ -128,7 +137,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_DeleteAllSmartCardContentFromAllApplets has not been set..
+        ///   Looks up a localized string similar to OTSCard_DeleteAllSmartCardContentFromAllApplets.
         /// </summary>
         internal static string DLLEXPORT_DELETEALLSMARTCARDCONTENTFROMALLAPPLETS {
             get {
@@ -137,7 +146,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_FreeStringData has not been set..
+        ///   Looks up a localized string similar to OTSCard_FreeStringData.
         /// </summary>
         internal static string DLLEXPORT_FREESTRINGDATA {
             get {
@@ -146,7 +155,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_GetEnrollmentMode has not been set..
+        ///   Looks up a localized string similar to OTSCard_GetEnrollmentMode.
         /// </summary>
         internal static string DLLEXPORT_GETENROLLMENTMODE {
             get {
@@ -155,7 +164,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_GetPKCS11Mode has not been set..
+        ///   Looks up a localized string similar to OTSCard_GetPKCS11Mode.
         /// </summary>
         internal static string DLLEXPORT_GETPKCS11MODE {
             get {
@@ -164,7 +173,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_SetPKCS11Mode has not been set..
+        ///   Looks up a localized string similar to OTSCard_SetPKCS11Mode.
         /// </summary>
         internal static string DLLEXPORT_SETPKCS11MODE {
             get {
@@ -173,7 +182,7 @@ namespace OTSCardDLL {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The export function OTSCard_SwitchEnrollmentMode has not been set..
+        ///   Looks up a localized string similar to OTSCard_SwitchEnrollmentMode.
         /// </summary>
         internal static string DLLEXPORT_SWITCHENROLLMENTMODE {
             get {
@@ -205,6 +214,15 @@ namespace OTSCardDLL {
         internal static string ENUMKEYCONTSFAILED {
             get {
                 return ResourceManager.GetString("ENUMKEYCONTSFAILED", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Exception occurred: .
+        /// </summary>
+        internal static string EXCEPTION_OCCURRED {
+            get {
+                return ResourceManager.GetString("EXCEPTION_OCCURRED", resourceCulture);
             }
         }
         
