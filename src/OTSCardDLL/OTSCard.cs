@@ -742,10 +742,10 @@ namespace OTSCardDLL
                         throw new CommonException(OTSCardResources.CMSDLLNOTINITIALIZED, CommonReturnCode.E_CMSDLLNOTINITIALIZED);
                     }
 
-                    if (_SwitchEnrollmentModeDelegate == null)
+                    if (_GetEnrollmentModeDelegate == null)
                     {
                         throw new CommonException(
-                            String.Format(OTSCardResources.DELEGATETOCPPFUNCINVALID, OTSCardResources.DLLEXPORT_SWITCHENROLLMENTMODE), CommonReturnCode.E_INVALIDHANDLE);
+                            String.Format(OTSCardResources.DELEGATETOCPPFUNCINVALID, OTSCardResources.DLLEXPORT_GETENROLLMENTMODE), CommonReturnCode.E_INVALIDHANDLE);
                     }
 
                     if (_FreeStringDataDelegate == null)
@@ -762,7 +762,7 @@ namespace OTSCardDLL
                     if (rc != CommonReturnCode.OK)
                     {
                         throw new CommonException(
-                            String.Format(OTSCardResources.DLLMETHODFAILED, OTSCardResources.DLLEXPORT_SWITCHENROLLMENTMODE), rc);
+                            String.Format(OTSCardResources.DLLMETHODFAILED, OTSCardResources.DLLEXPORT_GETENROLLMENTMODE), rc);
                     }
 
                     // The native library owns the buffer; the string is copied into managed memory
@@ -833,15 +833,13 @@ namespace OTSCardDLL
                 {
                     if (_hModule == IntPtr.Zero || _libraryLoaded == false)
                     {
-                        // Codes are negated here because callers of this wrapper treat negative
-                        // values as failure and positive values as results.
-                        throw new CommonException(OTSCardResources.CMSDLLNOTINITIALIZED, (CommonReturnCode)(-(int)CommonReturnCode.E_CMSDLLNOTINITIALIZED));
+                        throw new CommonException(OTSCardResources.CMSDLLNOTINITIALIZED, CommonReturnCode.E_CMSDLLNOTINITIALIZED);
                     }
 
                     if (_SetPKCS11ModeDelegate == null)
                     {
                         throw new CommonException(
-                            String.Format(OTSCardResources.DELEGATETOCPPFUNCINVALID, OTSCardResources.DLLEXPORT_SETPKCS11MODE), (CommonReturnCode)(-(int)CommonReturnCode.E_INVALIDHANDLE));
+                            String.Format(OTSCardResources.DELEGATETOCPPFUNCINVALID, OTSCardResources.DLLEXPORT_SETPKCS11MODE), CommonReturnCode.E_INVALIDHANDLE);
                     }
 
                     if (!String.IsNullOrWhiteSpace(_legacyLogFilePath))
@@ -1325,6 +1323,9 @@ namespace OTSCardDLL
 
                     /// Reset delegate - CheckSmartCardContentAndCacheClear 
                     _CheckSmartCardContentAndCacheClearDelegate = null;
+
+                    /// Reset delegate - ClearMinidriverCache 
+                    _ClearMinidriverCacheDelegate = null;
                 }
                 catch (Exception ex)
                 {

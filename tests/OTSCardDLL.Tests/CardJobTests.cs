@@ -130,6 +130,7 @@ namespace OTSCardDLL.Tests
                 Assert.Equal(CMSSCardDLLP11Mode.ON, card.GetP11Mode());
                 return 0;
             });
+            Assert.Equal(CommonReturnCode.E_CMSDLLNOTINITIALIZED, new OTSCard().SetP11Mode(true));
         }
 
         [Theory]
