@@ -23,18 +23,18 @@ namespace OTSCardApplets
             {
                 _applet = applet;
                 // With no capacity given, a default capacity of 4 is used.
-                _maxAppletCount = 4;
+                _maxKeyContainers = 4;
                 _keySizes = keySizes;
             }
         }
 
         /// <summary>
-        /// Constructor to initialize with the applet capacity.
+        /// Constructor to initialize with the key container capacity.
         /// </summary>
         /// <param name="applet">Applet Identification.</param>
         /// <param name="keySizes">Supported key sizes.</param>
-        /// <param name="maxAppletCount">Applet capacity available on card for applet.</param>
-        public OTAppletInfo(OTApplets applet, KeySizes keySizes, int maxAppletCount)
+        /// <param name="maxKeyContainers">Key container capacity available on card for applet.</param>
+        public OTAppletInfo(OTApplets applet, KeySizes keySizes, int maxKeyContainers)
         {
             // Same bounds check as the two-argument constructor.
             if (applet > OTApplets.APPLET_MAX || applet < OTApplets.NOTSET_APPLET)
@@ -46,7 +46,7 @@ namespace OTSCardApplets
                 _applet = applet;
                 // The capacity is taken as given, with no check on its range, so zero or a
                 // negative value is stored unchanged.
-                _maxAppletCount = maxAppletCount;
+                _maxKeyContainers = maxKeyContainers;
                 _keySizes = keySizes;
             }
         }
@@ -83,7 +83,7 @@ namespace OTSCardApplets
         /// </summary>
         public int MaxKeyContainers
         {
-            get => _maxAppletCount;
+            get => _maxKeyContainers;
         }
 
         /// <summary>
@@ -92,13 +92,13 @@ namespace OTSCardApplets
         public int AvailableKeyContainers
         {
             // Starts at 0 until a caller sets it, and is not checked against MaxKeyContainers.
-            get => _currentAppletCount;
-            set => _currentAppletCount = value;
+            get => _availableKeyContainers;
+            set => _availableKeyContainers = value;
         }
 
         private OTApplets _applet;
-        private int _maxAppletCount;
-        private int _currentAppletCount;
+        private int _maxKeyContainers;
+        private int _availableKeyContainers;
         private KeySizes _keySizes;
     }
 }
