@@ -1,14 +1,9 @@
 namespace OTSCardDLL
 {
-    using CMSSmartCardTypes;
     using HSSmartCardProcessor;
     using HSUtils;
-    using NLog;
-    using OTSCardApplets;
-    using SmartCardInfo;
     using System;
     using System.Collections.Generic;
-    using System.Security;
 
     /// <summary>
     /// Plugin entry points that create, hand out and release the single shared
@@ -41,17 +36,17 @@ namespace OTSCardDLL
                     if (_OTSCardInstance == null)
                     {
                         //Create OTSCard Instance object
-                        OTSCard otSCardObj = new OTSCard();
+                        OTSCard otsCard = new OTSCard();
                         // A processor that fails to initialize is never stored, so the next call
                         // tries again with a fresh object.
-                        returnCode = otSCardObj.InitializeProcessor(initializeArguments);
+                        returnCode = otsCard.InitializeProcessor(initializeArguments);
                         if (CommonReturnCode.OK != returnCode)
                         {
                             throw new CommonException(OTSCardResources.OTINITFAILED, returnCode);
                         }
                         // The instance is published only after a successful initialize, so
                         // GetProcessorInstance never hands out a half-initialized processor.
-                        _OTSCardInstance = otSCardObj;
+                        _OTSCardInstance = otsCard;
                         pluginFlags = SCardProcessorPluginFlags.InstanceChanged; //indicates that an instance has been created or changed
                     }
                 }
@@ -78,8 +73,7 @@ namespace OTSCardDLL
                     }
                     exceptionMessage = "Exception occurred: " + ex.Message + ".";
                 }
-                Logger currentClassLogger = NLog.LogManager.GetCurrentClassLogger();
-                currentClassLogger?.Error(exceptionMessage);
+                NLog.LogManager.GetCurrentClassLogger()?.Error(exceptionMessage);
             }
             finally
             {
@@ -100,12 +94,10 @@ namespace OTSCardDLL
         {
             // Reads under the same lock as setup and teardown, so it sees either null or a fully
             // set-up instance.
-            object obj = null;
             lock (_singletonGuard)
             {
-                obj = _OTSCardInstance;
+                return _OTSCardInstance;
             }
-            return obj;
         }
 
         /// <summary>
@@ -134,7 +126,7 @@ namespace OTSCardDLL
                     // Calling teardown with no instance is a no-op that returns OK.
                     if (_OTSCardInstance != null)
                     {
-                        returnCode = (_OTSCardInstance as OTSCard).UninitializeProcessor();
+                        returnCode = _OTSCardInstance.UninitializeProcessor();
                         if (CommonReturnCode.OK != returnCode)
                         {
                             throw new CommonException(OTSCardResources.OTUNINITFAILED, returnCode);
@@ -163,8 +155,7 @@ namespace OTSCardDLL
                     }
                     exceptionMessage = "Exception occurred: " + ex.Message + ".";
                 }
-                Logger currentClassLogger = NLog.LogManager.GetCurrentClassLogger();
-                currentClassLogger?.Error(exceptionMessage);
+                NLog.LogManager.GetCurrentClassLogger()?.Error(exceptionMessage);
             }
             return returnCode;
         }
