@@ -5,7 +5,6 @@ using SCardMWInterface;
 using SmartCardCacheClearance;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace OTSCardDLL
@@ -310,7 +309,7 @@ namespace OTSCardDLL
                     // The native export reports failure as a negative value; its magnitude is the
                     // CommonReturnCode, so the sign is stripped before it is carried in the
                     // exception.
-                    throw new CommonException(OTSCardResources.ONCPPSETPKCS11MODEFAILED, (CommonReturnCode)Math.Abs((int)rc));
+                    throw new CommonException(OTSCardResources.ONCPPGETPKCS11MODEFAILED, (CommonReturnCode)Math.Abs((int)rc));
                 }
                 else
                 {
@@ -1189,9 +1188,7 @@ namespace OTSCardDLL
                         throw new CommonException(OTSCardResources.BASEONMAPDLLMETHODSFAILED, rc);
                     }
 
-                    /// 
-                    /// *** 1. SmartCard module function pointers ***
-                    /// 
+                    /// SmartCard specific module - function pointers
 
                     /// Map DLL Function pointer SwitchEnrollmentMode
                     rc = Utilities.mapDLLFuncPtrToDelegate(_hModule, OTSCardResources.DLLEXPORT_SWITCHENROLLMENTMODE, ref _SwitchEnrollmentModeDelegate);
@@ -1225,7 +1222,7 @@ namespace OTSCardDLL
                             String.Format(OTSCardResources.FAILEDTOMAPDELEGATE, OTSCardResources.DLLEXPORT_GETPKCS11MODE), rc);
                     }
 
-                    /// Map DLL Function pointer DeleteAllSmartCardConentFromAllApplets
+                    /// Map DLL Function pointer DeleteAllSmartCardContentFromAllApplets
                     rc = Utilities.mapDLLFuncPtrToDelegate(_hModule, OTSCardResources.DLLEXPORT_DELETEALLSMARTCARDCONTENTFROMALLAPPLETS, ref _DeleteAllSmartCardContentFromAllAppletsDelegate);
                     if (rc != CommonReturnCode.OK)
                     {
@@ -1233,7 +1230,7 @@ namespace OTSCardDLL
                             String.Format(OTSCardResources.FAILEDTOMAPDELEGATE, OTSCardResources.DLLEXPORT_DELETEALLSMARTCARDCONTENTFROMALLAPPLETS), rc);
                     }
 
-                    /// Map DLL Function pointer CheckSmartCardConentAndCacheClear
+                    /// Map DLL Function pointer CheckSmartCardContentAndCacheClear
                     rc = Utilities.mapDLLFuncPtrToDelegate(_hModule, OTSCardResources.DLLEXPORT_CHECKSMARTCARDCONTENTANDCACHECLEAR, ref _CheckSmartCardContentAndCacheClearDelegate);
                     if (rc != CommonReturnCode.OK)
                     {
